@@ -18,6 +18,8 @@ using System.Net;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -59,8 +61,11 @@ namespace SubtitulosEnEspanol {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 // Redirects and cookies are off. A request that exceeds the 12 second timeout
                 // surfaces as OperationCanceledException, which Run reports as "timeout".
+                // SUBTITULOS_API, when set, sends every request to a local stand-in for the
+                // providers instead. Unset, requests go to the providers unchanged.
+                string api = Environment.GetEnvironmentVariable("SUBTITULOS_API");
                 using (var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
-                using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12), MaxResponseContentBufferSize = MessageLimit }) {
+                using (var client = new HttpClient(string.IsNullOrEmpty(api) ? (HttpMessageHandler)handler : new ApiRedirect(api, handler)) { Timeout = TimeSpan.FromSeconds(12), MaxResponseContentBufferSize = MessageLimit }) {
                     Run(Console.OpenStandardInput(), Console.OpenStandardOutput(), Keys, new ProviderClient(client));
                 }
                 return;
@@ -176,6 +181,20 @@ namespace SubtitulosEnEspanol {
             File.WriteAllText(manifest, Json.Serialize(new { name = HostName, description = "Conector de Subtítulos en Español", path = executable, type = "stdio", allowed_origins = ids.Select(id => "chrome-extension://" + id + "/").ToArray() }), new System.Text.UTF8Encoding(false));
             // Chrome finds the manifest through the default value of this per-user registry key.
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Google\Chrome\NativeMessagingHosts\" + HostName)) key.SetValue("", manifest);
+        }
+    }
+
+    /// <summary>
+    /// Sends each request to a base address followed by the original host, path and query, so
+    /// https://api.deepl.com/v2/translate goes to http://127.0.0.1:8790/api.deepl.com/v2/translate.
+    /// Headers and body are left as they are.
+    /// </summary>
+    internal sealed class ApiRedirect : DelegatingHandler {
+        private readonly string address;
+        internal ApiRedirect(string address, HttpMessageHandler inner) : base(inner) { this.address = address.TrimEnd('/') + "/"; }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) {
+            request.RequestUri = new Uri(address + request.RequestUri.Host + request.RequestUri.PathAndQuery);
+            return base.SendAsync(request, cancellationToken);
         }
     }
 
