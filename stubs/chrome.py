@@ -46,8 +46,8 @@ def main():
     if origin not in manifest.get("allowed_origins", []): refuse("chrome: %s is not allowed to reach this host" % origin)
     host = subprocess.Popen(["mono", manifest["path"], origin], stdin=subprocess.PIPE, stdout=subprocess.PIPE)
     for line in sys.stdin:
-        if not line.strip(): continue
         request = line.strip().encode("utf-8")
+        if not request: continue
         host.stdin.write(struct.pack("<I", len(request)) + request)
         host.stdin.flush()
         size = struct.unpack("<I", read_exactly(host.stdout, 4))[0]

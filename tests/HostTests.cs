@@ -58,6 +58,11 @@ namespace SubtitulosEnEspanol.Tests {
 
         static FakeService Unused() { return new FakeService(request => { throw new InvalidOperationException("no request expected"); }); }
 
+        /// <summary>
+        /// A translate request from English into Spanish.
+        /// </summary>
+        static string TranslateRequest(string provider, params string[] texts) { return Program.Json.Serialize(new { op = "translate", provider, texts, from = "en", to = "es" }); }
+
         static string[] Texts(Dictionary<string, object> reply) { return ((object[])reply["translations"]).Cast<string>().ToArray(); }
 
         [Fact]
@@ -156,7 +161,7 @@ namespace SubtitulosEnEspanol.Tests {
         public void HttpStatusBecomesACode(string provider, int status, string code) {
             Credentials keys = NewKeys();
             keys.Save(provider, new Credential { Key = "provider-key-1", Location = "" });
-            var reply = Serve(keys, new FakeService(request => FakeService.Reply(status, "{}")), "{\"op\":\"translate\",\"provider\":\"" + provider + "\",\"texts\":[\"Hello\"],\"from\":\"en\",\"to\":\"es\"}")[0];
+            var reply = Serve(keys, new FakeService(request => FakeService.Reply(status, "{}")), TranslateRequest(provider, "Hello"))[0];
             Assert.Equal(false, reply["ok"]);
             Assert.Equal(code, reply["code"]);
         }
@@ -173,7 +178,7 @@ namespace SubtitulosEnEspanol.Tests {
             string content = Program.Json.Serialize(new { translations = ids.Split(',').Select(id => new { id = int.Parse(id), text = "Hola" }) });
             string body = provider == "claude" ? Program.Json.Serialize(new { content = new[] { new { type = "text", text = content } }, stop_reason = stop })
                 : Program.Json.Serialize(new { choices = new[] { new { finish_reason = stop, message = new { content, refusal } } } });
-            var reply = Serve(keys, new FakeService(request => FakeService.Reply(200, body)), "{\"op\":\"translate\",\"provider\":\"" + provider + "\",\"texts\":[\"Hello\",\"Bye\"],\"from\":\"en\",\"to\":\"es\"}")[0];
+            var reply = Serve(keys, new FakeService(request => FakeService.Reply(200, body)), TranslateRequest(provider, "Hello", "Bye"))[0];
             Assert.Equal("response", reply["code"]);
         }
 
@@ -183,8 +188,8 @@ namespace SubtitulosEnEspanol.Tests {
             keys.Save("deepl", new Credential { Key = "deepl-key-1", Location = "" });
             keys.Save("openrouter", new Credential { Key = "openrouter-key-1", Location = "" });
             var replies = Serve(keys, Unused(),
-                "{\"op\":\"translate\",\"provider\":\"deepl\",\"texts\":[\"Hello\",\" \"],\"from\":\"en\",\"to\":\"es\"}",
-                "{\"op\":\"translate\",\"provider\":\"openrouter\",\"texts\":[\"Hello\",\" \"],\"from\":\"en\",\"to\":\"es\"}");
+                TranslateRequest("deepl", "Hello", " "),
+                TranslateRequest("openrouter", "Hello", " "));
             Assert.All(replies, reply => Assert.Equal("input", reply["code"]));
         }
 
@@ -199,8 +204,8 @@ namespace SubtitulosEnEspanol.Tests {
             });
             byte[] input = Frame("{\"op\" \"status\"}").Concat(Frame("{\"op\":\"status\",\"provider\":\"claude\"}"))
                 .Concat(Frame("{\"op\":\"delete\",\"provider\":\"deepl\"}")).Concat(Frame("{\"op\":\"status\",\"provider\":\"bing\"}"))
-                .Concat(Frame("{\"op\":\"translate\",\"provider\":\"deepl\",\"texts\":[\"Hello\"],\"from\":\"en\",\"to\":\"es\"}"))
-                .Concat(Frame("{\"op\":\"translate\",\"provider\":\"googleCloud\",\"texts\":[\"Hello\"],\"from\":\"en\",\"to\":\"es\"}"))
+                .Concat(Frame(TranslateRequest("deepl", "Hello")))
+                .Concat(Frame(TranslateRequest("googleCloud", "Hello")))
                 .Concat(new byte[4]).Concat(Frame("{\"op\":\"status\",\"provider\":\"claude\"}")).ToArray();
             var replies = ServeBytes(keys, service, input);
             // The zero length ends the loop, so the last request gets no reply.
