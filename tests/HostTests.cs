@@ -14,6 +14,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
+// Under Mono, DPAPI makes the user's key pair on first use. Two test classes doing that at once in
+// a new home folder make two pairs, and data protected with one no longer reads: run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SubtitulosEnEspanol.Tests {
     /// <summary>
     /// Answers each request with the reply that Answer gives, after recording the URL, the headers
