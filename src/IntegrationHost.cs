@@ -343,19 +343,18 @@ namespace SubtitulosEnEspanol {
             // Only the subtitle text comes from the request, and SecurityElement.Escape escapes
             // its XML special characters before it enters the SSML.
             string ssml = "<speak version='1.0' xmlns='http://www.w3.org/2001/10/synthesis' xml:lang='es-ES'><voice name='" + voice + "'><prosody rate='" + clampedRate + "' pitch='" + pitch + "'>" + SecurityElement.Escape(text) + "</prosody></voice></speak>";
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://" + credential.Location + ".tts.speech.microsoft.com/cognitiveservices/v1");
-            using (request) {
-            request.Content = new StringContent(ssml, System.Text.Encoding.UTF8, "application/ssml+xml");
-            request.Headers.Add("Ocp-Apim-Subscription-Key", credential.Key);
-            request.Headers.Add("X-Microsoft-OutputFormat", "audio-24khz-48kbitrate-mono-mp3");
-            request.Headers.UserAgent.ParseAdd("SubtitulosEnEspanol");
-            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult()) {
-                if (!response.IsSuccessStatusCode) throw ResponseError("azureSpeech", (int)response.StatusCode);
-                byte[] audio = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
-                // Empty audio or audio over 360000 bytes is refused before base64 encoding.
-                if (audio.Length == 0 || audio.Length > 360000) throw new HostError("response", "El tamaño del audio no es válido.");
-                return Convert.ToBase64String(audio);
-            }
+            using (var request = new HttpRequestMessage(HttpMethod.Post, "https://" + credential.Location + ".tts.speech.microsoft.com/cognitiveservices/v1")) {
+                request.Content = new StringContent(ssml, System.Text.Encoding.UTF8, "application/ssml+xml");
+                request.Headers.Add("Ocp-Apim-Subscription-Key", credential.Key);
+                request.Headers.Add("X-Microsoft-OutputFormat", "audio-24khz-48kbitrate-mono-mp3");
+                request.Headers.UserAgent.ParseAdd("SubtitulosEnEspanol");
+                using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult()) {
+                    if (!response.IsSuccessStatusCode) throw ResponseError("azureSpeech", (int)response.StatusCode);
+                    byte[] audio = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+                    // Empty audio or audio over 360000 bytes is refused before base64 encoding.
+                    if (audio.Length == 0 || audio.Length > 360000) throw new HostError("response", "El tamaño del audio no es válido.");
+                    return Convert.ToBase64String(audio);
+                }
             }
         }
 
