@@ -169,18 +169,15 @@ namespace SubtitulosEnEspanol {
                 if (translations.Length != count) throw InvalidResponse();
                 var result = new string[count];
                 foreach (object item in translations) {
-                    object idValue = ProviderClient.At(item, "id");
                     string text = ProviderClient.TextAt(item, "text").Trim();
                     // The id must arrive as an int; a fractional number is rejected.
-                    if (!(idValue is int)) throw InvalidResponse();
-                    int id = (int)idValue;
+                    if (!(ProviderClient.At(item, "id") is int id)) throw InvalidResponse();
                     // Each id in 0..count-1 may appear only once. For count 3, ids 0, 2, 2 fail on
                     // the duplicate 2 before any slot is left empty.
                     if (id < 0 || id >= count || text.Length == 0 || result[id] != null) throw InvalidResponse();
                     result[id] = text;
                 }
-                object usage = ProviderClient.At(root, "usage");
-                object costValue = ProviderClient.At(usage, "cost");
+                object costValue = ProviderClient.At(ProviderClient.At(root, "usage"), "cost");
                 decimal cost = 0;
                 // Cost is reported only for openrouter. It is formatted and parsed with the
                 // invariant culture, so a value like 0.0012 reads the same under any locale, and a
