@@ -241,8 +241,8 @@ namespace SubtitulosEnEspanol {
             // A random temp name next to the target file keeps concurrent saves from colliding.
             string file = FileFor(provider), temp = file + "." + Guid.NewGuid().ToString("N"); Directory.CreateDirectory(directory);
             byte[] clear = System.Text.Encoding.UTF8.GetBytes(Program.Json.Serialize(entry));
-            byte[] secret; try {
-                secret = ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser); File.WriteAllBytes(temp, secret);
+            try {
+                File.WriteAllBytes(temp, ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser));
                 // The encrypted data is written fully to the temp file first, then swapped in.
                 // File.Replace needs an existing target, so a first save uses Move.
                 if (File.Exists(file)) File.Replace(temp, file, null); else File.Move(temp, file);
