@@ -299,7 +299,7 @@ namespace SubtitulosEnEspanol {
                 value["text"] = texts;
                 value["target_lang"] = "ES";
                 // DeepL takes only the primary language in upper case: "pt-BR" becomes "PT".
-                if (knownFrom) value["source_lang"] = from.Split(new[] { '-' })[0].ToUpperInvariant();
+                if (knownFrom) value["source_lang"] = from.Split('-')[0].ToUpperInvariant();
                 request = value; headers.Add("Authorization", "DeepL-Auth-Key " + credential.Key);
             } else {
                 endpoint = "https://translation.googleapis.com/language/translate/v2";
