@@ -441,7 +441,7 @@ namespace SubtitulosEnEspanol {
                 // The Azure region is trimmed and lowercased to match Save's pattern. For DeepL,
                 // the second option stores "free", and other providers store "". Validation
                 // failures keep the window open.
-                try { var key = secret.Text.Trim(); var saved = provider == "azure" || provider == "azureSpeech" ? location.Text.Trim().ToLowerInvariant() : provider == "deepl" && tier.SelectedIndex == 1 ? "free" : ""; credentials.Save(provider, new Credential { Key = key, Location = saved }); Close(); }
+                try { credentials.Save(provider, new Credential { Key = secret.Text.Trim(), Location = provider == "azure" || provider == "azureSpeech" ? location.Text.Trim().ToLowerInvariant() : provider == "deepl" && tier.SelectedIndex == 1 ? "free" : "" }); Close(); }
                 catch (HostError error) { MessageBox.Show(this, error.Message, Text); }
                 catch (Exception) { MessageBox.Show(this, "No se ha podido guardar la clave en Windows.", Text); }
             };
