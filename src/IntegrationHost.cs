@@ -295,20 +295,20 @@ namespace SubtitulosEnEspanol {
                 // Location "free", from the form's second option or from migration, selects the
                 // free-tier host.
                 endpoint = credential.Location == "free" ? "https://api-free.deepl.com/v2/translate" : "https://api.deepl.com/v2/translate";
-                var value = new Dictionary<string, object>();
-                value["text"] = texts;
-                value["target_lang"] = "ES";
+                var fields = new Dictionary<string, object>();
+                fields["text"] = texts;
+                fields["target_lang"] = "ES";
                 // DeepL takes only the primary language in upper case: "pt-BR" becomes "PT".
-                if (knownFrom) value["source_lang"] = from.Split('-')[0].ToUpperInvariant();
-                request = value; headers.Add("Authorization", "DeepL-Auth-Key " + credential.Key);
+                if (knownFrom) fields["source_lang"] = from.Split('-')[0].ToUpperInvariant();
+                request = fields; headers.Add("Authorization", "DeepL-Auth-Key " + credential.Key);
             } else {
                 endpoint = "https://translation.googleapis.com/language/translate/v2";
-                var value = new Dictionary<string, object>();
-                value["q"] = texts;
-                value["target"] = "es";
-                value["format"] = "text";
-                if (knownFrom) value["source"] = from;
-                request = value; headers.Add("x-goog-api-key", credential.Key);
+                var fields = new Dictionary<string, object>();
+                fields["q"] = texts;
+                fields["target"] = "es";
+                fields["format"] = "text";
+                if (knownFrom) fields["source"] = from;
+                request = fields; headers.Add("x-goog-api-key", credential.Key);
             }
             using (var message = new HttpRequestMessage(HttpMethod.Post, endpoint)) {
                 message.Content = new StringContent(Program.Json.Serialize(request), System.Text.Encoding.UTF8, "application/json");
