@@ -387,7 +387,7 @@ namespace SubtitulosEnEspanol {
         /// DeserializeObject yields Dictionary&lt;string, object&gt; for JSON objects, so At
         /// returns null for a non-object or a missing key.
         /// </summary>
-        internal static object At(object obj, string key) { object value; return obj is Dictionary<string, object> d && d.TryGetValue(key, out value) ? value : null; }
+        internal static object At(object obj, string key) { return obj is Dictionary<string, object> d && d.TryGetValue(key, out object value) ? value : null; }
         /// <summary>
         /// A missing or non-string value reads as "", which later validation rejects.
         /// </summary>
